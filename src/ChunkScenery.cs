@@ -38,6 +38,8 @@ public class ChunkScenery : NetworkBehaviour
     private Transform _sceneryContainer;
     private Coroutine _sceneryCoroutine;
 
+    public Transform SceneryContainer => _sceneryContainer;
+
     public override void OnNetworkSpawn()
     {
         chunkZSeed.OnValueChanged += (oldVal, newVal) => 

@@ -281,7 +281,7 @@ public class GateKeeperZoneManager : NetworkBehaviour
             // Если геометрический центр чанка лежит дальше (по Z) установленной линии барьера
             if (chunk.transform.position.z > barrierZ)
             {
-                Transform scenery = chunk.transform.Find("SceneryContainer");
+                Transform scenery = chunk.SceneryContainer;
                 // The activeSelf check skips objects already off, so repeat frames avoid redundant
                 // SetActive calls.
                 if (scenery != null && scenery.gameObject.activeSelf)
@@ -291,35 +291,18 @@ public class GateKeeperZoneManager : NetworkBehaviour
             }
         }
 
-        // 3. Поиск по известным именам общих пулов пучков травы и болотной слизеграсса для тотальной отсечки дополнительных мешей
-        GameObject grassPool = GameObject.Find("MIL-TEC_GrassPool");
-        if (grassPool != null)
+        // 3. Пулы травы, мха и мусора каждого чанка (контейнеры GrassSpawner не дочерние к чанку)
+        foreach (GrassSpawner spawner in Object.FindObjectsByType<GrassSpawner>(FindObjectsSortMode.None))
         {
-            Transform pool = grassPool.transform;
-            for (int i = 0; i < pool.childCount; i++)
+            foreach (Transform pool in spawner.LocalContainers)
             {
-                Transform t = pool.GetChild(i);
-                if (t != null && t.gameObject.activeSelf)
-                {
-                    // Only direct children of the pool are checked, each by its own world Z.
-                    if (t.position.z > barrierZ) t.gameObject.SetActive(false);
-                }
-            }
-        }
-
-        string[] otherPools = { "MIL-TEC_MossPool", "MIL-TEC_TrashPool" };
-        // These pools get the same per-child cull as the grass pool; any missing pool is skipped.
-        foreach (string poolName in otherPools)
-        {
-            GameObject matchingPool = GameObject.Find(poolName);
-            if (matchingPool != null)
-            {
-                Transform pool = matchingPool.transform;
+                if (pool == null) continue;
                 for (int i = 0; i < pool.childCount; i++)
                 {
                     Transform t = pool.GetChild(i);
                     if (t != null && t.gameObject.activeSelf)
                     {
+                        // Only direct children of the pool are checked, each by its own world Z.
                         if (t.position.z > barrierZ) t.gameObject.SetActive(false);
                     }
                 }

@@ -43,6 +43,8 @@ public class GrassSpawner : NetworkBehaviour
     private Transform _localMossContainer;
     private Transform _localTrashContainer;
 
+    public Transform[] LocalContainers => new[] { _localGrassContainer, _localMossContainer, _localTrashContainer };
+
     // Сетевой сид, чтобы у всех клиентов в этом чанке выпало одно и то же
     public NetworkVariable<int> grassSeed = new NetworkVariable<int>(0,
         NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
