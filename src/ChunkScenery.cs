@@ -37,6 +37,7 @@ public class ChunkScenery : NetworkBehaviour
 
     private Transform _sceneryContainer;
     private Coroutine _sceneryCoroutine;
+    private Random.State _otherRandom;
 
     public Transform SceneryContainer => _sceneryContainer;
 
@@ -100,20 +101,29 @@ public class ChunkScenery : NetworkBehaviour
         _sceneryContainer.rotation = transform.rotation;
         _sceneryContainer.localScale = Vector3.one;
 
-        // Seeds Unity's global Random from the chunk Z, so 12.34 gives seed 1234. Other code using
-        // Random during the yielding frames changes this sequence; the outer state is restored
-        // only if the routine runs to the end.
-        Random.State oldState = Random.state;
+        // Seeds Unity's global Random from the chunk Z, so 12.34 gives seed 1234. While the
+        // routine waits for a frame the rest of the game gets its own sequence back (SwapRandom),
+        // so the layout depends on the Z alone.
+        _otherRandom = Random.state;
         Random.InitState((int)(chunkZ * 100));
 
         // Обработка обеих сторон дороги
         yield return StartCoroutine(GenerateSideAsync(-1f));
+        SwapRandom();
         yield return StartCoroutine(GenerateSideAsync(1f));
+        SwapRandom();
 
         // Генерация лиан
         yield return StartCoroutine(GenerateVinesAsync());
 
-        Random.state = oldState;
+        Random.state = _otherRandom;
+    }
+
+    private void SwapRandom()
+    {
+        Random.State current = Random.state;
+        Random.state = _otherRandom;
+        _otherRandom = current;
     }
 
     private IEnumerator GenerateSideAsync(float sideMultiplier)
@@ -143,7 +153,9 @@ public class ChunkScenery : NetworkBehaviour
                 b.transform.localPosition = new Vector3(xPos, buildingYOffset, randomZ);
                 b.transform.localRotation = rotation;
 
+                SwapRandom();
                 yield return null; // Разбиваем нагрузку на кадры
+                SwapRandom();
             }
         }
 
@@ -167,9 +179,15 @@ public class ChunkScenery : NetworkBehaviour
                 t.transform.localScale = new Vector3(randomScale, randomScale, randomScale);
 
                 // Yields after every second tree, which spreads the spawning over frames.
-                if (i % 2 == 0) yield return null; // Еще больше разбиваем нагрузку на деревья
+                if (i % 2 == 0)
+                {
+                    SwapRandom();
+                    yield return null; // Еще больше разбиваем нагрузку на деревья
+                    SwapRandom();
+                }
             }
         }
+        SwapRandom(); // the caller waits for this routine with the other sequence in place
     }
 
     private IEnumerator GenerateVinesAsync()

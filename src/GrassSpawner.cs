@@ -159,7 +159,8 @@ public class GrassSpawner : NetworkBehaviour
         yield return null;
 
         // Seeding the shared generator makes the layout repeat for a given seed; the previous
-        // state is put back at the end so other users of Random are not left on this sequence.
+        // state is put back at each frame's wait and at the end so other users of Random are not
+        // left on this sequence.
         Random.State oldState = Random.state;
         Random.InitState(seed);
 
@@ -182,7 +183,14 @@ public class GrassSpawner : NetworkBehaviour
                 iterationCounter++;
                 // Spreads the grid (33 rows x 11 columns = 363 cells) over frames, yielding every
                 // 40 cells.
-                if (iterationCounter % 40 == 0) yield return null;
+                if (iterationCounter % 40 == 0)
+                {
+                    Random.State seeded = Random.state;
+                    Random.state = oldState;
+                    yield return null;
+                    oldState = Random.state;
+                    Random.state = seeded;
+                }
 
                 // Columns with |x| above 5.5 count as edge, so x = ±6, ±7.5 are edge and the nine
                 // columns from -4.5 to 4.5 are centre; the centre density is further scaled by 0.3
@@ -260,8 +268,7 @@ public class GrassSpawner : NetworkBehaviour
             }
         }
 
-        // Only reached if the coroutine finishes; StopAllCoroutines on a new seed ends it before
-        // this line, leaving Random seeded.
+        // A run stopped by a new seed stops during a wait, with the previous state already back.
         Random.state = oldState;
     }
 
