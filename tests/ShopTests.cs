@@ -209,20 +209,28 @@ public class ShopTests : GameTest
         PlayerProfile p = EconomyManager.Profile;
         (p.enemyMoveVol, p.enemyHitVol, p.enemyWpnVol, p.worldEnvVol) = (0.3f, 0.6f, 0.8f, 0.5f);
         StartHost();
-        Walk(Player, 3f, 5f);
         EnemyAI hurt = Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None).First();
         hurt.TakeDamage(5f); // the player's hit
+        var enemySounds = Host.OneShots.Where(o => o.source.GetComponent<EnemyAI>() != null);
+        float loop = 0f, side = 0f, hit = 0f;
+        CharacterController cc = Player.GetComponent<CharacterController>();
+        for (int f = 0; f < 1800 && (side == 0f || hit == 0f || enemySounds.Select(o => o.volume).Distinct().Count() < 3); f++)
+        {
+            cc.Move(Vector3.forward * (3f * Host.FrameTime));
+            Host.Step();
+            foreach (AudioSource s in Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
+            {
+                if (s.isPlaying && s.clip.name.EndsWith("_loop")) loop = s.volume; // biome loop
+                if (s.gameObject.name == "Ambient_Outside_Wall_Sound") side = s.volume;
+                if (s.gameObject.name == "One shot audio") hit = s.volume; // a bullet's hit
+            }
+        }
 
         float Expected(string clip) =>
             new[] { "step", "chatter", "vault", "panic" }.Any(clip.StartsWith) ? 0.3f :
             new[] { "hurt", "armor_hit", "death", "heal" }.Any(clip.StartsWith) ? 0.6f : 0.8f;
-        var enemySounds = Host.OneShots.Where(o => o.source.GetComponent<EnemyAI>() != null).ToList();
         Assert.All(enemySounds, o => Assert.Equal(Expected(o.clip.name), o.volume));
         Assert.Equal(new[] { 0.3f, 0.6f, 0.8f }, enemySounds.Select(o => o.volume).Distinct().OrderBy(v => v));
-
-        AudioSource[] sources = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None);
-        Assert.Equal(0.5f * 0.4f, sources.Single(s => s.isPlaying && s.clip.name.EndsWith("_loop")).volume); // biome loop
-        Assert.Equal(0.5f * 0.6f, sources.Single(s => s.gameObject.name == "Ambient_Outside_Wall_Sound").volume);
-        Assert.Equal(0.5f, sources.First(s => s.gameObject.name == "One shot audio").volume); // a bullet's hit
+        Assert.Equal((0.5f * 0.4f, 0.5f * 0.6f, 0.5f), (loop, side, hit));
     }
 }
