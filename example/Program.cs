@@ -18,7 +18,7 @@ public static class Program
         float seconds = args.Length > 0 ? float.Parse(args[0], CultureInfo.InvariantCulture) : 60f;
         float speed = args.Length > 1 ? float.Parse(args[1], CultureInfo.InvariantCulture) : 6f;
 
-        Host.Reset(seed: 7);
+        Host.Reset(seed: 9);
         Host.DataPath = Path.Combine(Path.GetTempPath(), "highway-example-" + Guid.NewGuid().ToString("N"));
         GameScene scene = GameScene.Build();
 
@@ -32,8 +32,8 @@ public static class Program
         for (int frame = 1; frame <= frames; frame++)
         {
             walker.Move(Vector3.forward * (speed * Host.FrameTime));
-            // A player keeps pressing F once a second: rescuing civilians, looting corpses.
-            if (frame % 60 == 0) Host.Press(KeyCode.F);
+            // A player keeps pressing F four times a second: rescuing civilians, looting corpses.
+            if (frame % 15 == 0) Host.Press(KeyCode.F);
             Host.Step();
             if (frame % 300 == 0 || frame == frames) Report(scene);
         }
