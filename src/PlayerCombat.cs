@@ -33,7 +33,7 @@ public class PlayerCombat : NetworkBehaviour
             isDowned.Value = true;
         }
 
-        if (IsOwner && !isDowned.Value && Input.GetKeyDown(KeyCode.F))
+        if (IsOwner && Input.GetKeyDown(KeyCode.F))
         {
             foreach (EnemyAI enemy in Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None))
             {

@@ -16,11 +16,7 @@ public class TacticalInventoryUI : NetworkBehaviour
     {
         if (!IsOwner || !NetworkMenu.IsGameActive) return;
 
-        if (Input.GetKeyDown(KeyCode.Tab))
-        {
-            IsLocalOpen = !IsLocalOpen;
-            TacticalShopUI.IsLocalOpen = false;
-        }
+        if (Input.GetKeyDown(KeyCode.Tab)) IsLocalOpen = !IsLocalOpen;
     }
 
     private void OnGUI()
