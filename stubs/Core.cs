@@ -12,7 +12,7 @@ using System.Text.Json;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -289,7 +289,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Engine.Logs.Add(message?.ToString());
-        public static void LogWarning(object message) => Engine.Logs.Add("WARNING: " + message);
         public static void LogError(object message) => Engine.Logs.Add("ERROR: " + message);
     }
 

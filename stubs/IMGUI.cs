@@ -8,11 +8,11 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum EventType { MouseDown, MouseUp, Repaint, Layout, Used }
-    public enum KeyCode { None, Tab, Escape, F }
+    public enum FontStyle { Normal, Bold }
+    public enum TextAnchor { UpperLeft, MiddleCenter }
+    public enum ScaleMode { ScaleToFit }
+    public enum EventType { MouseDown, Repaint, Used }
+    public enum KeyCode { None, Tab, F }
 
     public sealed class RectOffset
     {
@@ -57,7 +57,6 @@ namespace UnityEngine
         public GUIStyle box = new GUIStyle();
         public GUIStyle label = new GUIStyle();
         public GUIStyle button = new GUIStyle();
-        public GUIStyle toggle = new GUIStyle();
     }
 
     public sealed class Event

@@ -11,10 +11,10 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum NetworkVariableReadPermission { Everyone, Owner }
-    public enum NetworkVariableWritePermission { Server, Owner }
-    public enum SendTo { Server, NotServer, Owner, NotOwner, Me, NotMe, Everyone, ClientsAndHost }
-    public enum RpcInvokePermission { Server, Owner, Everyone }
+    public enum NetworkVariableReadPermission { Everyone }
+    public enum NetworkVariableWritePermission { Server }
+    public enum SendTo { Server, ClientsAndHost }
+    public enum RpcInvokePermission { Server, Everyone }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute
@@ -150,18 +150,16 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get; private set; }
         public ulong OwnerClientId { get; private set; }
         public bool IsSpawned { get; private set; }
-        public bool IsPlayerObject { get; private set; }
 
-        public void Spawn(bool destroyWithScene = false) => SpawnAs(0, false);
-        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnAs(clientId, true);
+        public void Spawn(bool destroyWithScene = false) => SpawnAs(0);
+        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnAs(clientId);
 
-        private void SpawnAs(ulong owner, bool player)
+        private void SpawnAs(ulong owner)
         {
             NetworkManager nm = NetworkManager.Singleton;
             if (IsSpawned || nm == null || !nm.IsListening) return;
             NetworkObjectId = nm.SpawnManager.NextId++;
             OwnerClientId = owner;
-            IsPlayerObject = player;
             IsSpawned = true;
             nm.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             foreach (NetworkBehaviour b in Behaviours()) b.OnNetworkSpawn();

@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public enum RigidbodyConstraints { None = 0, FreezeRotation = 112 }
 
