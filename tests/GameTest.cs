@@ -17,8 +17,14 @@ public abstract class GameTest : IDisposable
 
     protected GameTest()
     {
-        Host.Reset();
         Host.DataPath = Path.Combine(Path.GetTempPath(), "highway-test-" + Guid.NewGuid().ToString("N"));
+        NewStart();
+    }
+
+    /// <summary>A new start of play on the same data folder: empty scene, static flags cleared, the scene built.</summary>
+    protected void NewStart()
+    {
+        Host.Reset();
         NetworkMenu.IsGameActive = false;
         NetworkMenu.IsGateKeeperMode = false;
         NetworkMenu.ChallengeNoCivilianCasualties = false;

@@ -23,9 +23,7 @@ public class ShopTests : GameTest
     private void Rebuild()
     {
         Assert.Empty(Host.Exceptions);
-        Host.Reset();
-        NetworkMenu.IsGameActive = TacticalShopUI.IsLocalOpen = TacticalInventoryUI.IsLocalOpen = false;
-        Scene = GameScene.Build();
+        NewStart();
     }
 
     private static string ProfileFile => Path.Combine(Host.DataPath, "profile.json");
