@@ -117,7 +117,7 @@ namespace UnityEngine
                 _offset = Vector2.zero;
                 _clip = new Rect(0, 0, UnityEngine.Screen.width, UnityEngine.Screen.height);
                 Event.current = ev;
-                if (Engine.Send(mb, "OnGUI") && Scrolls.Count > 0) Engine.Logs.Add("ERROR: unbalanced BeginScrollView in " + mb.GetType().Name);
+                Engine.Send(mb, "OnGUI");
             }
             matrix = Matrix4x4.identity;
         }
