@@ -3,7 +3,7 @@ using Unity.Netcode;
 using System.Collections.Generic;
 
 /// <summary>
-/// The start menu: mode toggles and the HOST button. The flags are static so every script can read
+/// The start menu: mode toggles, the HOST and CLIENT buttons. The flags are static so every script can read
 /// them; while no game is active the menu is drawn and the world scripts stand still.
 /// </summary>
 public class NetworkMenu : MonoBehaviour
@@ -20,7 +20,7 @@ public class NetworkMenu : MonoBehaviour
     {
         if (IsGameActive) return;
 
-        GUI.Box(new Rect(20f, 20f, 320f, 200f), "HIGHWAY // NETWORK MENU");
+        GUI.Box(new Rect(20f, 20f, 320f, 258f), "HIGHWAY // NETWORK MENU");
         IsGateKeeperMode = GUI.Toggle(new Rect(35f, 55f, 290f, 24f), IsGateKeeperMode, "GATE KEEPER MODE");
         ChallengeNoCivilianCasualties = GUI.Toggle(new Rect(35f, 83f, 290f, 24f), ChallengeNoCivilianCasualties, "CHALLENGE: NO CIVILIAN CASUALTIES");
         MutatorIncreasedSpeed = GUI.Toggle(new Rect(35f, 111f, 290f, 24f), MutatorIncreasedSpeed, "MUTATOR: INCREASED ENEMY SPEED");
@@ -29,6 +29,11 @@ public class NetworkMenu : MonoBehaviour
         {
             IsGameActive = true;
             if (FogZoneManager.Instance != null) FogZoneManager.Instance.ResetFogStateServer();
+        }
+
+        if (GUI.Button(new Rect(35f, 208f, 290f, 50f), "CLIENT") && NetworkManager.Singleton.StartClient())
+        {
+            IsGameActive = true;
         }
     }
 }

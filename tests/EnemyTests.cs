@@ -289,7 +289,8 @@ public class EnemyTests : EnemyTest
         EnemyAI corpse = Object.Instantiate(Scene.enemyPrefab, new Vector3(0f, 0f, 5f), Quaternion.identity).GetComponent<EnemyAI>();
         corpse.netPosition.Value = corpse.transform.position;
         corpse.currentAction.Value = Dead;
-        Assert.True(Scene.network.StartClient());
+        Host.Step();
+        Host.Click("CLIENT");
         Assert.True(corpse.IsSpawned && !corpse.IsServer);
 
         Host.Press(KeyCode.F);

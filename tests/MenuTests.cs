@@ -5,7 +5,7 @@ using Xunit;
 public class MenuTests : GameTest
 {
     [Fact]
-    public void TogglesSetTheModesAndHostStartsTheGame()
+    public void TogglesSetTheModesAndHostOrClientStartsTheGame()
     {
         Host.Step();
         Host.Click("GATE KEEPER MODE");
@@ -25,5 +25,15 @@ public class MenuTests : GameTest
         Host.Step();
         Assert.Null(Host.Find("HOST"));
         Assert.Equal(Scene.highway.safeZoneFrontZ.Value - 6 * 50f - 5f, Scene.fog.transform.position.z);
+
+        NewStart();
+        Host.Step();
+        Host.Click("CLIENT");
+
+        Assert.True(NetworkMenu.IsGameActive);
+        Assert.True(Scene.network.IsClient && !Scene.network.IsServer);
+        Assert.True(Player.GetComponent<PlayerCombat>().IsOwner);
+        Host.Step();
+        Assert.Null(Host.Find("CLIENT"));
     }
 }
