@@ -158,6 +158,7 @@ public sealed class GameScene
         cratePrefab.AddComponent<NetworkObject>();
         cratePrefab.AddComponent<LootContainer>();
         cratePrefab.AddComponent<BoxCollider>();
+        cratePrefab.AddComponent<Rigidbody>(); // the airdrop falls to the ground
 
         playerPrefab = BuildPlayer(water, sight);
         carPrefab = BuildCar();

@@ -1,6 +1,7 @@
 // Host side of the Unity stand-in, used by the example and the tests only (the game's scripts
 // never call it): reset to an empty scene, build prefab assets, step frames, press keys, click on
-// the screen, read the recorded screen, draw gizmos, set the data folder and the screen size.
+// the screen, turn the mouse wheel, read the recorded screen, draw gizmos, set the data folder and
+// the screen size.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +23,7 @@ namespace UnityStandIn
             Input.Pressed.Clear();
             GUI.Screen.Clear();
             GUI.PendingClick = null;
+            GUI.PendingScroll = null;
             AudioSource.OneShots.Clear();
             Gizmos.Drawn.Clear();
         }
@@ -48,6 +50,13 @@ namespace UnityStandIn
         public static void Click(Vector2 screenPoint)
         {
             GUI.PendingClick = screenPoint;
+            Step();
+        }
+
+        /// <summary>Turns the mouse wheel at a screen point in the next frame's OnGUI pass (positive scrolls down), and runs that frame.</summary>
+        public static void Scroll(Vector2 screenPoint, float pixels)
+        {
+            GUI.PendingScroll = (screenPoint, pixels);
             Step();
         }
 

@@ -1,8 +1,9 @@
 // Stand-in for Unity's immediate-mode GUI, Screen and Input. Nothing is drawn: each frame's OnGUI
 // pass is recorded as the screen, a list of (kind, text, rect on screen) after GUI.matrix and scroll
 // views. A click queued by the host makes GUI.Button return true (and GUI.Toggle flip) for the
-// control under the point in that frame's pass. Input: keys the host presses for one frame.
-// Leaves out: layout (GUILayout), text measuring, fonts, keyboard focus, mouse wheel, drawing.
+// control under the point in that frame's pass. A mouse-wheel movement queued by the host moves the
+// first scroll view whose rect holds its point. Input: keys the host presses for one frame.
+// Leaves out: layout (GUILayout), text measuring, fonts, keyboard focus, drawing.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -93,8 +94,10 @@ namespace UnityEngine
     {
         internal static readonly List<GuiItem> Screen = new List<GuiItem>();
         internal static Vector2? PendingClick;
+        internal static (Vector2 point, float pixels)? PendingScroll;
 
         private static Vector2 _clickScreen;
+        private static (Vector2 point, float pixels)? _wheel;
         private static readonly Stack<(Vector2 offset, Rect clip)> Scrolls = new Stack<(Vector2, Rect)>();
         private static Vector2 _offset;
         private static Rect _clip;
@@ -109,6 +112,8 @@ namespace UnityEngine
             bool click = PendingClick.HasValue;
             _clickScreen = PendingClick ?? new Vector2(-1f, -1f);
             PendingClick = null;
+            _wheel = PendingScroll;
+            PendingScroll = null;
             Event ev = new Event { type = click ? EventType.MouseDown : EventType.Repaint };
             foreach (MonoBehaviour mb in behaviours)
             {
@@ -159,6 +164,11 @@ namespace UnityEngine
         {
             Scrolls.Push((_offset, _clip));
             Rect s = ToScreen(position);
+            if (_wheel.HasValue && s.Contains(_wheel.Value.point))
+            {
+                scrollPosition.y = Mathf.Clamp(scrollPosition.y + _wheel.Value.pixels, 0f, Mathf.Max(0f, viewRect.height - position.height));
+                _wheel = null;
+            }
             _clip = new Rect(Mathf.Max(s.x, _clip.x), Mathf.Max(s.y, _clip.y), 0f, 0f)
             {
                 width = Mathf.Min(s.xMax, _clip.xMax) - Mathf.Max(s.x, _clip.x),

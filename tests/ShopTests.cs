@@ -52,7 +52,9 @@ public class ShopTests : GameTest
         Assert.NotNull(Host.Find("MANIFEST CART (0)"));
         LootContainer crate = Crate;
         Assert.True(crate.isSearchable.Value);
-        Assert.InRange(Vector3.Distance(crate.transform.position, Player.transform.position), 1f, 5f);
+        Host.Run(1.5f); // the airdrop falls from 4 m
+        Assert.Equal(0f, crate.transform.position.y);
+        Assert.InRange(Vector3.Distance(crate.transform.position, Player.transform.position), 1f, 3f);
         LootEntry pm = Assert.Single(crate.guaranteedDrops);
         Assert.Equal((Scene.weapons[0], 1, -2, "weapon_default"), ((WeaponData)pm.item, pm.amount, pm.storedAmount, pm.skinId));
 
@@ -165,6 +167,26 @@ public class ShopTests : GameTest
         Assert.Equal("AI-2,WATER", Cards("WATER", "AI-2"));
         Host.Click("ALL ITEMS");
         Assert.Equal("WATER,AI-2", Cards("WATER", "AI-2"));
+    }
+
+    [Fact]
+    public void WheelReachesTheAssaultCategoryWhereTheFiltersSortAndTheLastWeaponIsBought()
+    {
+        OpenShop(3000);
+        Assert.Equal("", Cards("AK-74", "M4A1", "SR-25")); // below the first view
+        Vector2 view = Host.Find(">> CATEGORY: PISTOL [1]").Value.rect.center;
+        for (int i = 0; i < 20 && Host.Find("M4A1", "Label") == null; i++) Host.Scroll(view, 60f);
+        Assert.Equal("AK-74,M4A1", Cards("AK-74", "M4A1")); // PRICE: the cheaper first
+        Host.Click("TOP STATS");
+        Assert.Equal("M4A1,AK-74", Cards("AK-74", "M4A1")); // the stronger first
+        Host.Click("PRICE: LOW TO HIGH");
+        Assert.Equal("AK-74,M4A1", Cards("AK-74", "M4A1"));
+
+        Host.Scroll(view, 10000f); // to the end
+        Host.Click("ADD TO CART ($2835)"); // SR-25, the last card
+        Host.Click("CONFIRM ORDER");
+        Assert.Equal(3000 - 2835, EconomyManager.Profile.totalMoney);
+        Assert.Equal(Scene.weapons[5], Assert.Single(Crate.guaranteedDrops).item);
     }
 
     [Fact]
