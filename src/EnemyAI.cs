@@ -388,6 +388,14 @@ public class EnemyAI : NetworkBehaviour
             archetype.Value = isExploder ? AIState.Kamikaze : newState;
             _hasExploded = false;
             _isSeekingCover = false;
+            // A new life carries nothing from the last one; the kit below is chosen afresh.
+            _equippedWeapon = null;
+            _equippedArmor = null;
+            _currentArmorHits = 0;
+            _equippedMedkit = null;
+            _medkitsRemaining = 0;
+            _equippedExplosive = null;
+            _explosivesRemaining = 0;
 
             float depthFactor = Mathf.Clamp01(transform.position.z / 2500f);
             if (tier == EnemyTier.Tier3_Elite)
@@ -1717,6 +1725,16 @@ public class EnemyAI : NetworkBehaviour
     public void RescueCivilianServerRpc(RpcParams rpcParams = default)
     {
         if (archetype.Value != AIState.Peaceful || currentAction.Value == ActionState.Dead) return;
+
+        // Only the sender's player within its rescue range reaches the civilian; one already
+        // rescued has left the road, so it is out of reach and pays once.
+        bool inReach = false;
+        foreach (var client in NetworkManager.Singleton.ConnectedClientsList)
+        {
+            PlayerCombat rescuer = (client.ClientId == rpcParams.Receive.SenderClientId && client.PlayerObject != null) ? client.PlayerObject.GetComponent<PlayerCombat>() : null;
+            if (rescuer != null) inReach = Vector3.Distance(transform.position, rescuer.transform.position) <= rescuer.rescueRange;
+        }
+        if (!inReach) return;
         
         int rewardAmount = UnityEngine.Random.Range(60, 80);
         

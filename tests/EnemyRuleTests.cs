@@ -35,7 +35,8 @@ public class EnemyRuleTests : EnemyTest
     public void KillsPayCiviliansCostAndTheChallengeIsLost()
     {
         Begin();
-        EnemyAI a = Enemy(Aggressor, Tier2_Mercenary, 0f, 200f), c1 = Enemy(Peaceful, Tier1_Scavenger, 10f, 200f), c2 = Enemy(Peaceful, Tier1_Scavenger, 20f, 200f);
+        EnemyAI a = Enemy(Aggressor, Tier2_Mercenary, 0f, 200f), c1 = Enemy(Peaceful, Tier1_Scavenger, 10f, 200f), c2 = Enemy(Aggressor, Tier3_Elite, 20f, 200f);
+        c2.SetState(Peaceful, Tier1_Scavenger, false); // an armed elite made a civilian keeps none of its kit
 
         Kill(c1);
         Assert.InRange(Money, -30, -15);
@@ -51,6 +52,7 @@ public class EnemyRuleTests : EnemyTest
         Assert.False(PlayerCombat.IsMatchLost.Value);
         Kill(c2);
         Assert.True(PlayerCombat.IsMatchLost.Value);
+        Assert.Empty(c2.GetComponent<LootContainer>().guaranteedDrops);
     }
 
     [Fact]

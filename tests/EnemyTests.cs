@@ -281,6 +281,9 @@ public class EnemyTests : EnemyTest
         Assert.InRange(Money, 60, 79);
         Assert.Contains($">> SECURED CIVILIAN: +${Money}", Host.ScreenText);
         Assert.Equal(-1000f, c.transform.position.y);
+        int paid = Money;
+        c.RescueCivilianServerRpc(); // sent again: the civilian has gone
+        Assert.Equal(paid, Money);
     }
 
     [Fact] // Job 21
