@@ -81,9 +81,10 @@ public class ChunkScenery : NetworkBehaviour
         // Останавливаем предыдущую корутину, если она еще выполняется
         if (_sceneryCoroutine != null)
         {
-            StopCoroutine(_sceneryCoroutine);
+            StopAllCoroutines();
         }
-        // Restarting on a new seed prevents two runs from filling the same container.
+        // Restarting on a new seed, with the side routines stopped too, prevents two runs from
+        // filling the same container or drawing from each other's seeded sequence.
         _sceneryCoroutine = StartCoroutine(GenerateSceneryAsync(chunkZ));
     }
 

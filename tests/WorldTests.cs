@@ -163,6 +163,8 @@ public class WorldTests : WorldTest
         Assert.NotEqual(scenery, Layout(chunk.SceneryContainer));
         Assert.NotEqual(pieces, Layout(grass.LocalContainers));
 
+        chunk.chunkZSeed.Value = 2000f;
+        Host.Step(); // a build half done is restarted
         chunk.chunkZSeed.Value = chunk.transform.position.z;
         grass.grassSeed.Value = seed;
         Host.Run(0.5f);
