@@ -91,6 +91,7 @@ public class AmbientSoundManager : NetworkBehaviour
 
         if (_loopSourceA != null) _loopSourceA.Stop();
         if (_loopSourceB != null) _loopSourceB.Stop();
+        _currentLoopClip = null; // the loop starts again when play resumes, even in the same biome
     }
 
     private void Update()

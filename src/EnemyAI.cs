@@ -1227,7 +1227,9 @@ public class EnemyAI : NetworkBehaviour
                     }
                 }
             }
+            else if (_isReloading) _reloadTimer -= Time.deltaTime; // the reload goes on behind cover
         }
+        else if (_isReloading) _reloadTimer -= Time.deltaTime; // and out of range; the magazine fills when the target is seen again
 
         if (_agent.hasPath && _currentSpeed < 0.2f && Time.time > _attackCooldown)
         {

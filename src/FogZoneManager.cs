@@ -79,6 +79,10 @@ public class FogZoneManager : NetworkBehaviour
         // Отписка от событий при выходе из сетевой сессии
         _currentFogZ.OnValueChanged -= OnFogPositionChanged;
         _isFogActivated.OnValueChanged -= OnFogActivationChanged;
+
+        // The layers go with the session; the next spawn builds them anew
+        if (_visualContainer != null) Destroy(_visualContainer);
+        _fogRenderers.Clear();
     }
 
     public void ResetFogStateServer()
