@@ -298,7 +298,7 @@ public class EnemyAI : NetworkBehaviour
         spatialSource.PlayOneShot(clip, vol);
     }
 
-    private void ShoutingTacticalVoice(bool force = false)
+    private void ShoutTacticalVoice(bool force = false)
     {
         if (Time.time < _nextCombatShoutTime && !force) return;
 
@@ -763,10 +763,10 @@ public class EnemyAI : NetworkBehaviour
         
         if (_targetPlayer != null)
         {
-            if (_targetPlayer != _lastTargetPlayer) _summaryTargetTime();
+            if (_targetPlayer != _lastTargetPlayer) BeginTargeting();
             _timeSpentTargeting += Time.deltaTime;
         }
-        else _summaryTargetingReset();
+        else ResetTargeting();
 
         CheckLineOfSight();
 
@@ -793,13 +793,13 @@ public class EnemyAI : NetworkBehaviour
         else if (currentAction.Value == ActionState.Exiting) HandleExiting();
     }
 
-    private void _summaryTargetingReset()
+    private void ResetTargeting()
     {
         _timeSpentTargeting = 0f;
         _lastTargetPlayer = null;
     }
 
-    private void _summaryTargetTime()
+    private void BeginTargeting()
     {
         _timeSpentTargeting = 0f;
         _lastTargetPlayer = _targetPlayer;
@@ -892,7 +892,6 @@ public class EnemyAI : NetworkBehaviour
                 targetCarLoot.containerName = "ABANDONED CAR";
             }
 
-            int _; 
             exitTarget = targetCar.GetValidFreeExitPosition(transform.position, out _); 
             
             Vector3 exitDir = exitTarget - transform.position;
@@ -900,10 +899,10 @@ public class EnemyAI : NetworkBehaviour
             
             if (exitDir.sqrMagnitude > 0.01f)
             {
-                RaycastHit wollHit;
-                if (Physics.SphereCast(transform.position + Vector3.up * 0.8f, 0.35f, exitDir.normalized, out wollHit, exitDir.magnitude, _ignoreRaycastMask))
+                RaycastHit wallHit;
+                if (Physics.SphereCast(transform.position + Vector3.up * 0.8f, 0.35f, exitDir.normalized, out wallHit, exitDir.magnitude, _ignoreRaycastMask))
                 {
-                    exitTarget = wollHit.point + wollHit.normal * 1.1f; 
+                    exitTarget = wallHit.point + wallHit.normal * 1.1f; 
                 }
             }
         }
@@ -918,7 +917,7 @@ public class EnemyAI : NetworkBehaviour
             _traversalMidPoint = (_traversalStart + _traversalEnd) / 2f + Vector3.up * 1.8f;
             _traversalProgress = 0f;
             _agent.enabled = false;
-            PlayEnemySoundRpc(); 
+            PlayVaultSoundRpc(); 
         }
         else
         {
@@ -928,7 +927,7 @@ public class EnemyAI : NetworkBehaviour
     }
 
     [Rpc(SendTo.ClientsAndHost)]
-    private void PlayEnemySoundRpc()
+    private void PlayVaultSoundRpc()
     {
         PlayEnemySound(vaultSound, "Move");
     }
@@ -938,8 +937,7 @@ public class EnemyAI : NetworkBehaviour
         _traversalProgress += Time.deltaTime * 2.2f;
         Vector3 m1 = Vector3.Lerp(_traversalStart, _traversalMidPoint, _traversalProgress);
         Vector3 m2 = Vector3.Lerp(_traversalMidPoint, _traversalEnd, _traversalProgress);
-        Vector3 finalPos = Vector3.Lerp(m1, m2, _traversalProgress);
-        transform.position = finalPos;
+        transform.position = Vector3.Lerp(m1, m2, _traversalProgress);
 
         if (_traversalProgress >= 1f)
         {
@@ -967,7 +965,7 @@ public class EnemyAI : NetworkBehaviour
                 _suppressiveFireEndTime = (currentTier.Value == EnemyTier.Tier3_Elite) ? Time.time + 2.5f : 0f;
             }
 
-            ShoutingTacticalVoice(true);
+            ShoutTacticalVoice(true);
         }
     }
 
@@ -1074,7 +1072,7 @@ public class EnemyAI : NetworkBehaviour
                 SetAgentDestinationSafe(_targetPlayer.position);
             }
 
-            ShoutingTacticalVoice();
+            ShoutTacticalVoice();
 
             if (distToPlayer <= (explosionRadius * 0.45f)) Die();
             return;
@@ -1416,7 +1414,7 @@ public class EnemyAI : NetworkBehaviour
 
     private void HandleFirePattern()
     {
-        ShoutingTacticalVoice();
+        ShoutTacticalVoice();
         _weaponRecoilOffset = new Vector3(Random.Range(-0.04f, 0.04f), -0.06f, 0f);
 
         if (firePattern.Value == FirePattern.Auto)
@@ -1469,8 +1467,8 @@ public class EnemyAI : NetworkBehaviour
         if (Time.time < _suppressiveFireEndTime)
         {
             Vector3 dirToTarget = (_targetPlayer.position - weaponTransform.position).normalized;
-            Vector3 crossFlt = Vector3.Cross(Vector3.up, dirToTarget);
-            aimTarget += (crossFlt * Random.Range(-1.8f, 1.8f)) + (Vector3.up * Random.Range(0.4f, 1.2f));
+            Vector3 sideDir = Vector3.Cross(Vector3.up, dirToTarget);
+            aimTarget += (sideDir * Random.Range(-1.8f, 1.8f)) + (Vector3.up * Random.Range(0.4f, 1.2f));
         }
 
         Vector3 safeBarrelOrigin = weaponTransform.position + ((aimTarget - weaponTransform.position).normalized * 0.8f);
@@ -1626,19 +1624,19 @@ public class EnemyAI : NetworkBehaviour
 
         _animationTimer += Time.deltaTime;
         
-        Vector3 dyn_scale = _baseScale;
+        Vector3 dynamicScale = _baseScale;
         if (_hitStretchTimer > 0f)
         {
             float fraction = Mathf.Sin((0.18f - _hitStretchTimer) / 0.18f * Mathf.PI);
-            dyn_scale.x *= (1.0f + fraction * 0.18f);
-            dyn_scale.y *= (1.0f - fraction * 0.14f);
+            dynamicScale.x *= (1.0f + fraction * 0.18f);
+            dynamicScale.y *= (1.0f - fraction * 0.14f);
         }
 
         if (currentAction.Value == ActionState.Traversing || currentAction.Value == ActionState.Exiting)
         {
             float stretchY = 1.35f; 
             float compressX = 0.8f;
-            visualsTransform.localScale = new Vector3(dyn_scale.x * compressX, dyn_scale.y * stretchY, dyn_scale.z);
+            visualsTransform.localScale = new Vector3(dynamicScale.x * compressX, dynamicScale.y * stretchY, dynamicScale.z);
             float liftY = _baseColliderHeight * (stretchY - 1f);
             visualsTransform.localPosition = _baseLocalPos + new Vector3(0, liftY / 2f, 0);
             visualsTransform.localRotation = Quaternion.Euler(0, 0, _hitFlinchAngle); 
@@ -1668,7 +1666,7 @@ public class EnemyAI : NetworkBehaviour
                 float squash = 1.0f + (Mathf.Sin(cycle * 2f) * 0.03f);
                 float stretchY = 1.0f - (Mathf.Sin(cycle * 2f) * 0.03f);
                 visualsTransform.localPosition = _baseLocalPos + new Vector3(0, bobY, 0);
-                visualsTransform.localScale = new Vector3(dyn_scale.x * squash, dyn_scale.y * stretchY, dyn_scale.z);
+                visualsTransform.localScale = new Vector3(dynamicScale.x * squash, dynamicScale.y * stretchY, dynamicScale.z);
                 visualsTransform.localRotation = Quaternion.Euler(0, 0, leanAngle);
 
                 _enemyStepTimer += Time.deltaTime * _currentSpeed;
@@ -1689,12 +1687,12 @@ public class EnemyAI : NetworkBehaviour
                 if ((crouchesInCombat.Value || currentTier.Value == EnemyTier.Tier3_Elite) && archetype.Value != AIState.Peaceful && archetype.Value != AIState.Kamikaze && currentAction.Value != ActionState.Throwing && currentAction.Value != ActionState.Healing)
                 {
                     float crouchDrop = 0.12f;
-                    visualsTransform.localScale = new Vector3(dyn_scale.x, dyn_scale.y - crouchDrop, dyn_scale.z);
+                    visualsTransform.localScale = new Vector3(dynamicScale.x, dynamicScale.y - crouchDrop, dynamicScale.z);
                     visualsTransform.localPosition = _baseLocalPos + new Vector3(0, -crouchDrop, 0);
                 }
                 else
                 {
-                    visualsTransform.localScale = dyn_scale;
+                    visualsTransform.localScale = dynamicScale;
                     visualsTransform.localPosition = _baseLocalPos;
                 }
             }
