@@ -111,10 +111,9 @@ public class CarSeats : MonoBehaviour
         // side is used instead.
         if (dir.sqrMagnitude < 0.01f) dir = transform.right; // Если игрок стоит внутри геометрии авто
         
-        // Despite the name, the value is in degrees, as Quaternion.Euler expects.
-        float sidewaysRadAngle = Random.Range(-35f, 35f);
+        float sidewaysAngle = Random.Range(-35f, 35f);
         // Поворачиваем вектор выхода на случайный угол вокруг вертикали
-        Vector3 veeredDir = Quaternion.Euler(0, sidewaysRadAngle, 0) * dir.normalized;
+        Vector3 veeredDir = Quaternion.Euler(0, sidewaysAngle, 0) * dir.normalized;
         
         // Гарантируем спавн игрока как минимум в 2.2 метра от центра авто, чтобы он не зацеплялся боками
         candidatePos = transform.position + veeredDir * Random.Range(2.2f, 3.2f);

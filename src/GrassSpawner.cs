@@ -80,8 +80,7 @@ public class GrassSpawner : NetworkBehaviour
     // Вспомогательный метод для создания независимых контейнеров в мировом пространстве
     private Transform CreateWorldContainer(string name)
     {
-        GameObject containerObj = new GameObject(name);
-        Transform container = containerObj.transform;
+        Transform container = new GameObject(name).transform;
 
         // Контейнер не наследует масштаб чанка, выставляем позицию и поворот
         container.position = transform.position;
