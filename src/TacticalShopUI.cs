@@ -158,9 +158,9 @@ public class TacticalShopUI : NetworkBehaviour
         
         if (HighwayManager.Instance != null)
         {
-            int distKm = Mathf.FloorToInt(HighwayManager.Instance.localDistance / 15f);
+            int distSteps = Mathf.FloorToInt(HighwayManager.Instance.localDistance / 15f);
             float inflationStep = 0.01f; // 1% за каждые 15 единиц дистанции
-            float surcharge = 1f + (distKm * inflationStep);
+            float surcharge = 1f + (distSteps * inflationStep);
             return Mathf.RoundToInt(basePrice * surcharge);
         }
         return basePrice;
@@ -214,8 +214,8 @@ public class TacticalShopUI : NetworkBehaviour
         if (_stylesInit && _windowStyle != null && _windowStyle.normal.background != null) return;
         
         // Тактическая палитра камуфляжа и киберпанка
-        Color tacGreen = new Color(1f, 0.78f, 0.2f, 1f); // Ярко-жёлтый/янтарный акцент (#FFC107)
-        Color tacAmber = new Color(0.92f, 0.82f, 0.55f, 1f); // Светлый пустынный песочный
+        Color tacYellow = new Color(1f, 0.78f, 0.2f, 1f); // Ярко-жёлтый/янтарный акцент (#FFC107)
+        Color tacSand = new Color(0.92f, 0.82f, 0.55f, 1f); // Светлый пустынный песочный
         Color darkOlive = new Color(0.06f, 0.08f, 0.07f, 0.98f); // Глубокий тактический хаки-графит
         Color borderLight = new Color(0.2f, 0.28f, 0.2f, 0.9f); // Светлая рамка карточек
         Color panelLight = new Color(0.11f, 0.14f, 0.12f, 0.95f); // Светлая панель по умолчанию
@@ -232,27 +232,27 @@ public class TacticalShopUI : NetworkBehaviour
         _cardHeaderStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.15f, 0.20f, 0.15f, 0.9f)) } };
         _categoryBannerStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.18f, 0.25f, 0.18f, 0.95f)) } };
 
-        _titleStyle = new GUIStyle(GUI.skin.label) { fontSize = 20, fontStyle = FontStyle.Bold, normal = { textColor = tacGreen } };
-        _subtitleStyle = new GUIStyle(GUI.skin.label) { fontSize = 13, fontStyle = FontStyle.Bold, normal = { textColor = tacAmber } };
+        _titleStyle = new GUIStyle(GUI.skin.label) { fontSize = 20, fontStyle = FontStyle.Bold, normal = { textColor = tacYellow } };
+        _subtitleStyle = new GUIStyle(GUI.skin.label) { fontSize = 13, fontStyle = FontStyle.Bold, normal = { textColor = tacSand } };
         _textStyle = new GUIStyle(GUI.skin.label) { fontSize = 13, fontStyle = FontStyle.Bold, normal = { textColor = textWhite } };
         _descStyle = new GUIStyle(GUI.skin.label) { fontSize = 11, fontStyle = FontStyle.Normal, wordWrap = true, richText = true, normal = { textColor = descGrey } };
         _centerTextStyle = new GUIStyle(GUI.skin.label) { fontSize = 13, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, normal = { textColor = textWhite } };
         
-        _priceBadgeStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, tacGreen), textColor = Color.black }, fontSize = 13, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+        _priceBadgeStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, tacYellow), textColor = Color.black }, fontSize = 13, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
         
-        _btnPrimaryStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, tacGreen), textColor = Color.black }, hover = { background = MakeTex(2, 2, Color.white), textColor = Color.black }, fontSize = 12, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
-        _btnSecondaryStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, new Color(0.18f, 0.24f, 0.18f, 0.95f)), textColor = tacAmber }, hover = { background = MakeTex(2, 2, new Color(0.28f, 0.38f, 0.28f, 1f)), textColor = Color.white }, fontSize = 11, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
-        _quantityBtnStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, new Color(0.22f, 0.30f, 0.22f, 0.95f)), textColor = textWhite }, hover = { background = MakeTex(2, 2, tacGreen), textColor = Color.black }, fontSize = 11, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+        _btnPrimaryStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, tacYellow), textColor = Color.black }, hover = { background = MakeTex(2, 2, Color.white), textColor = Color.black }, fontSize = 12, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+        _btnSecondaryStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, new Color(0.18f, 0.24f, 0.18f, 0.95f)), textColor = tacSand }, hover = { background = MakeTex(2, 2, new Color(0.28f, 0.38f, 0.28f, 1f)), textColor = Color.white }, fontSize = 11, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+        _quantityBtnStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, new Color(0.22f, 0.30f, 0.22f, 0.95f)), textColor = textWhite }, hover = { background = MakeTex(2, 2, tacYellow), textColor = Color.black }, fontSize = 11, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
         _backBtnStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, new Color(0.22f, 0.12f, 0.12f, 0.95f)), textColor = new Color(1f, 0.45f, 0.45f, 1f) }, hover = { background = MakeTex(2, 2, new Color(0.4f, 0.15f, 0.15f, 1f)), textColor = Color.white }, fontSize = 12, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
         
         _tabStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, new Color(0.12f, 0.16f, 0.12f, 1f)), textColor = descGrey }, hover = { background = MakeTex(2, 2, new Color(0.20f, 0.28f, 0.20f, 1f)), textColor = Color.white }, fontSize = 12, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
-        _activeTabStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, tacGreen), textColor = Color.black }, fontSize = 12, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+        _activeTabStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, tacYellow), textColor = Color.black }, fontSize = 12, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
 
         _filterBtnStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, new Color(0.12f, 0.16f, 0.12f, 1f)), textColor = descGrey }, hover = { background = MakeTex(2, 2, new Color(0.20f, 0.28f, 0.20f, 1f)), textColor = Color.white }, fontSize = 11, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
-        _activeFilterBtnStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, new Color(0.25f, 0.38f, 0.25f, 1f)), textColor = tacGreen }, fontSize = 11, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+        _activeFilterBtnStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, new Color(0.25f, 0.38f, 0.25f, 1f)), textColor = tacYellow }, fontSize = 11, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
         _disabledFilterBtnStyle = new GUIStyle(GUI.skin.button) { normal = { background = MakeTex(2, 2, new Color(0.06f, 0.08f, 0.06f, 1f)), textColor = new Color(0.3f, 0.35f, 0.3f, 0.6f) }, fontSize = 11, fontStyle = FontStyle.Normal, alignment = TextAnchor.MiddleCenter };
 
-        _cartHeaderStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.16f, 0.22f, 0.16f, 0.95f)), textColor = tacGreen }, fontSize = 13, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+        _cartHeaderStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeTex(2, 2, new Color(0.16f, 0.22f, 0.16f, 0.95f)), textColor = tacYellow }, fontSize = 13, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
         _cartSlotStyle = new GUIStyle(GUI.skin.box) { normal = { background = MakeBorderTex(8, 8, new Color(0.20f, 0.28f, 0.20f, 0.7f), new Color(0.12f, 0.16f, 0.12f, 0.9f)) } };
 
         _stylesInit = true;
@@ -673,7 +673,7 @@ public class TacticalShopUI : NetworkBehaviour
         }
         else
         {
-            calculatedContentH = Mathf.CeilToInt((float)activeList.Count / (float)columns) * (cardHeight + 10f) + 10f;
+            calculatedContentH = Mathf.CeilToInt((float)activeList.Count / columns) * (cardHeight + 10f) + 10f;
         }
 
         _scrollPos = GUI.BeginScrollView(new Rect(shopX + 10f, shopY + 78f, shopW - 20f, shopH - 88f), _scrollPos, new Rect(0f, 0f, shopW - 35f, calculatedContentH));
@@ -780,8 +780,8 @@ public class TacticalShopUI : NetworkBehaviour
         
         if (HighwayManager.Instance != null)
         {
-            int distKm = Mathf.FloorToInt(HighwayManager.Instance.localDistance / 15f);
-            GUI.Label(new Rect(cartX + 20f, cartY + cartH - 116f, cartW - 40f, 18f), $"DISTANCE INFLATION: +{distKm}%", _descStyle);
+            int distSteps = Mathf.FloorToInt(HighwayManager.Instance.localDistance / 15f);
+            GUI.Label(new Rect(cartX + 20f, cartY + cartH - 116f, cartW - 40f, 18f), $"DISTANCE INFLATION: +{distSteps}%", _descStyle);
         }
 
         GUI.Label(new Rect(cartX + 20f, cartY + cartH - 96f, cartW - 40f, 26f), $"TOTAL: <color=#FFC107>${totalCost}</color>", _titleStyle);
