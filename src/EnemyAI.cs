@@ -770,7 +770,7 @@ public class EnemyAI : NetworkBehaviour
 
         CheckLineOfSight();
 
-        // Тактическое бормотание обычных гражданских машин
+        // Болтовня сидящих в машинах
         if (currentAction.Value == ActionState.Seated && Time.time > _nextCarChatterTime)
         {
             _nextCarChatterTime = Time.time + Random.Range(10f, 25f);

@@ -139,7 +139,7 @@ public class FogZoneManager : NetworkBehaviour
         }
     }
 
-    // Динамический палихромный тинт для разных географических зон проезда
+    // Оттенок тумана для каждого биома
     private Color GetBiomeFogTint(BiomeType type)
     {
         switch (type)
@@ -173,7 +173,7 @@ public class FogZoneManager : NetworkBehaviour
         // 2. ВИЗУАЛЬНОЕ ОБНОВЛЕНИЕ ВЫБРАННОЙ ЗОНЫ ПРОЕЗДА И СМЕНЫ СУТОК (Для Сервера и Клиентов)
         UpdateFogVisualTint();
 
-        // 3. КЛИЕНТСКАЯ ЛОГИКА И БЛОКИРОВКА УРОНА РЕШЕНИЙ
+        // 3. УРОН (СЕРВЕР) И ВЫТАЛКИВАНИЕ ИЗ ТУМАНА (КЛИЕНТ)
         if (_isFogActivated.Value)
         {
             if (IsServer)
@@ -249,7 +249,7 @@ public class FogZoneManager : NetworkBehaviour
         // Берем точную физическую координату ДАЛЬНЕГО края последнего чанка (сместились вместе с дорогой)
         float dynamicLastChunkBackZ = HighwayManager.Instance.safeZoneFrontZ.Value - (HighwayManager.Instance.initialChunks * HighwayManager.Instance.chunkLength);
 
-        // 1. ПЕРВИЧНАЯ ИНИЦИАЛИЗАЦИЯ НАЧАЛОВОЙ ГРАНИЦЫ
+        // 1. ПЕРВИЧНАЯ ИНИЦИАЛИЗАЦИЯ НАЧАЛЬНОЙ ГРАНИЦЫ
         if (!_hasCapturedInitialZ)
         {
             _initialMinChunkZ = dynamicLastChunkBackZ;
@@ -318,7 +318,7 @@ public class FogZoneManager : NetworkBehaviour
         }
     }
 
-    // Вычислительный блок толкания локального игрока назад до края тумана
+    // Выталкивание локального игрока вперёд, к краю тумана
     private void HandleClientPushAndLock()
     {
         if (NetworkManager.Singleton == null || NetworkManager.Singleton.LocalClient == null || NetworkManager.Singleton.LocalClient.PlayerObject == null)

@@ -242,7 +242,7 @@ public class GateKeeperZoneManager : NetworkBehaviour
 
         if (myPlayer.transform.position.z > barrierZ)
         {
-            // 1. Толкаем обратно най CharacterController
+            // 1. Толкаем обратно через CharacterController
             CharacterController cc = myPlayer.GetComponent<CharacterController>();
             if (cc != null)
             {
@@ -273,7 +273,7 @@ public class GateKeeperZoneManager : NetworkBehaviour
         // 1. Быстрый поиск всех пространственных чанков в сцене с учетом новых юнити API
         ChunkScenery[] chunks = Object.FindObjectsByType<ChunkScenery>(FindObjectsSortMode.None);
 
-        // 2. Выключаем соцреалистический набор окружения внутри чанков, лежащих ВПЕРЕДИ барьера
+        // 2. Выключаем декорации чанков, лежащих ВПЕРЕДИ барьера
         foreach (var chunk in chunks)
         {
             if (chunk == null) continue;

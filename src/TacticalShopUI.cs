@@ -528,7 +528,7 @@ public class TacticalShopUI : NetworkBehaviour
         int cardDynamicPrice = GetDynamicPrice(entry);
         GUI.Box(new Rect(itemX + cardW - 85f, itemY + 30f, 80f, 22f), $"${cardDynamicPrice}", _priceBadgeStyle);
 
-        // 4. Интеллектуальные Экономические статы
+        // 4. Характеристики предмета
         string statsFormatted = FormatItemStats(entry.itemData);
         GUI.Label(new Rect(itemX + 8f, itemY + 102f, cardW - 16f, 42f), statsFormatted, _descStyle);
 
@@ -694,7 +694,7 @@ public class TacticalShopUI : NetworkBehaviour
 
                 if (filteredItems.Count == 0) continue;
 
-                // Большая корпоративная плашка категории
+                // Плашка категории
                 GUI.Box(new Rect(0f, bannerY, shopW - 35f, 26f), "", _categoryBannerStyle);
                 GUI.Label(new Rect(10f, bannerY + 3f, shopW - 55f, 20f), $">> CATEGORY: {cat.ToString().ToUpper()} [{filteredItems.Count}]", _subtitleStyle);
                 
